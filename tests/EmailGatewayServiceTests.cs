@@ -1,0 +1,188 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Xml;
+using SelraNia.Common.Config;
+using SelraNia.EmailGateway.Logic.Tasks;
+using SelraNia.EmailGateway.Service;
+using Xunit;
+
+// Every test edits the one running configuration file.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SelraNia.EmailGateway.Tests
+{
+    /// <summary>
+    /// Starts the service the way the service control manager does.
+    /// </summary>
+    public class ControlledService : EmailGatewayService
+    {
+        public void Start(params string[] args) { OnStart(args); }
+        public void Pause() { OnPause(); }
+        public void Continue() { OnContinue(); }
+        public void Shutdown() { OnShutdown(); }
+    }
+
+    /// <summary>
+    /// A task whose every run fails, loaded as "SelraNia.EmailGateway.Tests@FailingTask".
+    /// </summary>
+    public class FailingTask : IGatewayTask
+    {
+        public string Name { get { return "FailingTask"; } }
+        public bool Busy { get { return false; } }
+        public void Configure(GatewayOptions options) { }
+        public void Run() { throw new InvalidOperationException("Run failed."); }
+        public void Dispose() { }
+    }
+
+    public class EmailGatewayServiceTests : IDisposable
+    {
+        private const string message = "From: Ann <ann@example.com>\r\nSubject: Re: Request 42\r\n\r\nApproved.\r\n\r\n-----Original Message-----\r\nPlease approve.\r\n";
+
+        private readonly string configFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+        private readonly string original;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string drop;
+        private readonly string responses;
+
+        public EmailGatewayServiceTests()
+        {
+            original = File.ReadAllText(configFile);
+            drop = Path.Combine(folder, "Drop");
+            responses = Path.Combine(folder, "Config", "Responses.txt");
+            Directory.CreateDirectory(Path.Combine(folder, "Config"));
+
+            SetSetting("ConfigLocation", Path.Combine(folder, "Config"));
+            SetSetting("DropLocation", drop);
+            SetSetting("TimerInterval", "300");
+            SetSetting("ResponsePhrase", "-----Original");
+        }
+
+        public void Dispose()
+        {
+            File.WriteAllText(configFile, original);
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ServiceSubmitsDroppedResponsesAndPauses()
+        {
+            SetSetting("GatewayTasks", "SelraNia.EmailGateway.Tests@FailingTask,Tasks.GenericTask");
+            ControlledService service = new ControlledService();
+
+            service.Start("CONFIG");
+            service.Pause();
+            File.WriteAllText(Path.Combine(drop, "a.eml"), message);
+
+            // Nothing runs while paused.
+            Thread.Sleep(1000);
+            Assert.True(File.Exists(Path.Combine(drop, "a.eml")));
+
+            // The failing task runs first, and the generic task still runs after it.
+            service.Continue();
+            WaitFor(() => File.Exists(responses) && !File.Exists(Path.Combine(drop, "a.eml")));
+            service.Shutdown();
+
+            Assert.Equal(new[] { "ann@example.com\tRe: Request 42\tApproved." }, File.ReadAllLines(responses));
+            // The "config" argument keeps the file in plain text.
+            Assert.Contains("-----Original", File.ReadAllText(configFile));
+        }
+
+        [Fact]
+        public void StartWithBadTasksFailsAndLeavesConfigUnchanged()
+        {
+            SetSetting("GatewayTasks", "Tasks.GenericTask,Tasks.Missing,Missing@Task");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(folder, "EventLog"));
+            string before = File.ReadAllText(configFile);
+
+            try
+            {
+                Assert.Throws<Exception>(() => new ControlledService().Start());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
+
+            Assert.Equal(before, File.ReadAllText(configFile));
+            string entry = File.ReadAllText(Directory.GetFiles(Path.Combine(folder, "EventLog"), "*.log", SearchOption.AllDirectories)[0]);
+            Assert.Contains("Failed to load 2 task(s).", entry);
+        }
+
+        [Fact]
+        public void EncryptHidesValuesThatReadsStillGive()
+        {
+            string plain = File.ReadAllText(configFile);
+
+            ConfigTool.Encrypt(configFile, true);
+
+            string encrypted = File.ReadAllText(configFile);
+            Assert.DoesNotContain("-----Original", encrypted);
+            Assert.DoesNotContain("Initial Catalog", encrypted);
+            Assert.Equal("-----Original", ConfigTool.ReadSettings<string>("ResponsePhrase", ""));
+            Assert.Equal(300.0D, ConfigTool.ReadSettings<double>("TimerInterval", 0.0D));
+            Assert.Equal("Data Source=localhost;Initial Catalog=SelraNia;Integrated Security=SSPI", ConfigTool.ReadConnectionString(""));
+
+            ConfigTool.Encrypt(configFile, false);
+            Assert.Equal(plain, File.ReadAllText(configFile));
+        }
+
+        [Fact]
+        public void GenericTaskSubmitsOnlyKnownSenders()
+        {
+            File.WriteAllText(Path.Combine(folder, "Config", "Users.txt"), "ANN@example.com\r\n");
+            GenericTask task = Configure(true);
+            File.WriteAllText(Path.Combine(drop, "a.eml"), message);
+            File.WriteAllText(Path.Combine(drop, "b.eml"), message.Replace("ann@", "bob@"));
+
+            task.Run();
+            task.Dispose();
+
+            Assert.Empty(Directory.GetFiles(drop));
+            Assert.Equal(new[] { "ann@example.com\tRe: Request 42\tApproved." }, File.ReadAllLines(responses));
+        }
+
+        [Fact]
+        public void GenericTaskMovesMessageToFailedAfterMaxFailures()
+        {
+            GenericTask task = Configure(false);
+            File.WriteAllText(Path.Combine(drop, "a.eml"), "Subject: No sender\r\n\r\nApproved.\r\n");
+
+            task.Run();
+            Assert.True(File.Exists(Path.Combine(drop, "a.eml")));
+
+            task.Run();
+            task.Dispose();
+            Assert.False(File.Exists(Path.Combine(drop, "a.eml")));
+            Assert.True(File.Exists(Path.Combine(drop, "Failed", "a.eml")));
+            Assert.False(File.Exists(responses));
+        }
+
+        private GenericTask Configure(bool validateSender)
+        {
+            GenericTask task = new GenericTask();
+            task.Configure(new GatewayOptions { ConfigLocation = Path.Combine(folder, "Config"), ValidateSender = validateSender, ResponsePhrase = "-----Original", MaxFailures = 2 });
+            return task;
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            DateTime timeout = DateTime.Now.AddSeconds(30);
+
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < timeout, "Timed out.");
+                Thread.Sleep(50);
+            }
+        }
+
+        private void SetSetting(string key, string value)
+        {
+            XmlDocument document = new XmlDocument();
+            document.PreserveWhitespace = true;
+            document.Load(configFile);
+            ((XmlElement)document.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']")).SetAttribute("value", value);
+            document.Save(configFile);
+        }
+    }
+}
