@@ -9,8 +9,8 @@ using System.Xml;
 namespace SelraNia.Common.Config
 {
     /// <summary>
-    /// Reads the settings of the running program's configuration file as it is now, and encrypts or decrypts
-    /// the values of a configuration file in place.
+    /// Reads the settings of the running program's configuration file as it is now, and encrypts
+    /// or decrypts the values of a configuration file in place.
     /// </summary>
     public static class ConfigTool
     {
