@@ -26,6 +26,7 @@ namespace SelraNia.EmailGateway.Service
         private Timer timer;
         private FileSystemWatcher watcher;
         private bool configChanged;
+        private readonly object runLock = new object();
         private System.ComponentModel.IContainer components;
 
         public EmailGatewayService()
@@ -107,21 +108,26 @@ namespace SelraNia.EmailGateway.Service
 
         public void StopService(bool coldStop)
         {
-            // A pause stops the timer but keeps the tasks configured, so continuing resumes
-            // without reloading them.
-            timer.Stop();
-            watcher.EnableRaisingEvents = false;
-
-            if (coldStop)
+            // A pause or stop waits for a running tick to end, so the tick cannot start the
+            // timer again or run tasks that are being disposed.
+            lock (runLock)
             {
-                try
+                // A pause stops the timer but keeps the tasks configured, so continuing resumes
+                // without reloading them.
+                timer.Stop();
+                watcher.EnableRaisingEvents = false;
+
+                if (coldStop)
                 {
-                    FinalizeService();
-                }
-                catch (Exception ex)
-                {
-                    // A finalize failure is only logged, so stop and shutdown still complete.
-                    LogTool.Instance.Warn("Failed to finalize service.", ex);
+                    try
+                    {
+                        FinalizeService();
+                    }
+                    catch (Exception ex)
+                    {
+                        // A finalize failure is only logged, so stop and shutdown still complete.
+                        LogTool.Instance.Warn("Failed to finalize service.", ex);
+                    }
                 }
             }
         }
@@ -321,20 +327,23 @@ namespace SelraNia.EmailGateway.Service
             // The timer is stopped for the whole run so ticks cannot overlap. The interval then
             // counts from the end of a run: with 60000 ms and a 20 s run, runs start about 80 s
             // apart.
-            StopService(false);
+            lock (runLock)
+            {
+                StopService(false);
 
-            try
-            {
-                OnTimerElapsed(e.SignalTime);
-            }
-            catch (Exception ex)
-            {
-                LogTool.Instance.Error("Timer event failed.", ex);
-            }
-            finally
-            {
-                // This is in finally so the timer restarts even after the tick failed.
-                StartService(false);
+                try
+                {
+                    OnTimerElapsed(e.SignalTime);
+                }
+                catch (Exception ex)
+                {
+                    LogTool.Instance.Error("Timer event failed.", ex);
+                }
+                finally
+                {
+                    // This is in finally so the timer restarts even after the tick failed.
+                    StartService(false);
+                }
             }
         }
 

@@ -35,6 +35,24 @@ namespace SelraNia.EmailGateway.Tests
         public void Dispose() { }
     }
 
+    /// <summary>
+    /// A task whose runs wait for Release, loaded as "SelraNia.EmailGateway.Tests@BlockingTask".
+    /// </summary>
+    public class BlockingTask : IGatewayTask
+    {
+        public static readonly AutoResetEvent Running = new AutoResetEvent(false);
+        public static readonly AutoResetEvent Release = new AutoResetEvent(false);
+        public static int Runs;
+        public static bool DisposedWhileRunning;
+        private bool running;
+
+        public string Name { get { return "BlockingTask"; } }
+        public bool Busy { get { return false; } }
+        public void Configure(GatewayOptions options) { }
+        public void Run() { running = true; Runs++; Running.Set(); Release.WaitOne(); running = false; }
+        public void Dispose() { DisposedWhileRunning = running; }
+    }
+
     public class EmailGatewayServiceTests : IDisposable
     {
         private const string message = "From: Ann <ann@example.com>\r\nSubject: Re: Request 42\r\n\r\nApproved.\r\n\r\n-----Original Message-----\r\nPlease approve.\r\n";
@@ -86,6 +104,35 @@ namespace SelraNia.EmailGateway.Tests
             Assert.Equal(new[] { "ann@example.com\tRe: Request 42\tApproved." }, File.ReadAllLines(responses));
             // The "config" argument keeps the file in plain text.
             Assert.Contains("-----Original", File.ReadAllText(configFile));
+        }
+
+        [Fact]
+        public void PauseAndShutdownWaitForTheRunningTick()
+        {
+            SetSetting("GatewayTasks", "SelraNia.EmailGateway.Tests@BlockingTask");
+            ControlledService service = new ControlledService();
+            service.Start("config");
+
+            // A pause asked for during a run holds until the run ends, and no run follows it.
+            Assert.True(BlockingTask.Running.WaitOne(30000));
+            Thread pause = new Thread(service.Pause);
+            pause.Start();
+            Assert.False(pause.Join(500));
+            BlockingTask.Release.Set();
+            Assert.True(pause.Join(30000));
+            int runs = BlockingTask.Runs;
+            Thread.Sleep(1000);
+            Assert.Equal(runs, BlockingTask.Runs);
+
+            // A shutdown during a run disposes the task only after the run.
+            service.Continue();
+            Assert.True(BlockingTask.Running.WaitOne(30000));
+            Thread shutdown = new Thread(service.Shutdown);
+            shutdown.Start();
+            Assert.False(shutdown.Join(500));
+            BlockingTask.Release.Set();
+            Assert.True(shutdown.Join(30000));
+            Assert.False(BlockingTask.DisposedWhileRunning);
         }
 
         [Fact]
