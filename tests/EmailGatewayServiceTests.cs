@@ -114,24 +114,14 @@ namespace SelraNia.EmailGateway.Tests
             service.Start("config");
 
             // A pause asked for during a run holds until the run ends, and no run follows it.
-            Assert.True(BlockingTask.Running.WaitOne(30000));
-            Thread pause = new Thread(service.Pause);
-            pause.Start();
-            Assert.False(pause.Join(500));
-            BlockingTask.Release.Set();
-            Assert.True(pause.Join(30000));
+            ControlDuringRun(service.Pause);
             int runs = BlockingTask.Runs;
             Thread.Sleep(1000);
             Assert.Equal(runs, BlockingTask.Runs);
 
             // A shutdown during a run disposes the task only after the run.
             service.Continue();
-            Assert.True(BlockingTask.Running.WaitOne(30000));
-            Thread shutdown = new Thread(service.Shutdown);
-            shutdown.Start();
-            Assert.False(shutdown.Join(500));
-            BlockingTask.Release.Set();
-            Assert.True(shutdown.Join(30000));
+            ControlDuringRun(service.Shutdown);
             Assert.False(BlockingTask.DisposedWhileRunning);
         }
 
@@ -210,6 +200,17 @@ namespace SelraNia.EmailGateway.Tests
             GenericTask task = new GenericTask();
             task.Configure(new GatewayOptions { ConfigLocation = Path.Combine(folder, "Config"), ValidateSender = validateSender, ResponsePhrase = "-----Original", MaxFailures = 2 });
             return task;
+        }
+
+        private static void ControlDuringRun(ThreadStart control)
+        {
+            // The control is called while a run is in progress and holds until the run ends.
+            Assert.True(BlockingTask.Running.WaitOne(30000));
+            Thread thread = new Thread(control);
+            thread.Start();
+            Assert.False(thread.Join(500));
+            BlockingTask.Release.Set();
+            Assert.True(thread.Join(30000));
         }
 
         private static void WaitFor(Func<bool> condition)
